@@ -220,13 +220,12 @@ public class ODataQueryParametersOperationFilter : IOperationFilter
             operation.Parameters.Add(nameCountParameter);
             if (!context.SchemaRepository.Schemas.ContainsKey(NombreCountSchema))
             {
-                // Type is the literal "bool" as written here, with the allowed values carried by
-                // Enum.
+                // OpenAPI's Boolean type, with the allowed values carried by Enum.
                 context.SchemaRepository.Schemas.Add(
                     NombreCountSchema,
                     new OpenApiSchema
                     {
-                        Type = "bool",
+                        Type = "boolean",
                         Enum = new List<IOpenApiAny>()
                         {
                             new OpenApiBoolean(false),

@@ -45,7 +45,7 @@ namespace Dalrazo.OData.Serializaciones
                 return null;
             }
             ODataProperty property = base.CreateStructuralProperty(structuralProperty, resourceContext);
-            if (IsIgnoredProperty(propertyInfo, property, _jsonSerializerOptions))
+            if (IsIgnoredProperty(propertyInfo, property, _jsonSerializerOptions, objeto))
             {
                 return null;
             }
@@ -56,7 +56,7 @@ namespace Dalrazo.OData.Serializaciones
         }
 
 
-        private bool IsIgnoredProperty(PropertyInfo propertyInfo, ODataProperty property, JsonSerializerOptions options)
+        private bool IsIgnoredProperty(PropertyInfo propertyInfo, ODataProperty property, JsonSerializerOptions options, object objeto)
         {
             JsonIgnoreCondition condition = options.DefaultIgnoreCondition;
             JsonIgnoreAttribute jsonIgnore = propertyInfo.GetCustomAttribute<JsonIgnoreAttribute>();
@@ -71,7 +71,7 @@ namespace Dalrazo.OData.Serializaciones
                 case JsonIgnoreCondition.WhenWritingNull:
                     return IsNullValue(property);
                 case JsonIgnoreCondition.WhenWritingDefault:
-                    return IsDefaultValue(propertyInfo, property);
+                    return IsDefaultValue(propertyInfo, propertyInfo.GetValue(objeto));
                 default:
                     return false;
             }
@@ -94,12 +94,13 @@ namespace Dalrazo.OData.Serializaciones
         {
             return property.Value == null;
         }
-        private bool IsDefaultValue(PropertyInfo propertyInfo, ODataProperty property)
+        private bool IsDefaultValue(PropertyInfo propertyInfo, object? valor)
         {
             // The default for a value type is a new instance, so an int 0 or a bool false is
-            // omitted; for a reference type only null is omitted.
+            // omitted; for a reference type only null is omitted. The CLR value is compared, since
+            // OData's value of an enum or a DateTime has another type.
             object? dv = propertyInfo.PropertyType.IsValueType ? Activator.CreateInstance(propertyInfo.PropertyType) : null;
-            return Equals(property.Value, dv);
+            return Equals(valor, dv);
         }
 
         private bool IsWriteOnly(SwaggerSchemaAttribute attribute)
