@@ -6,7 +6,13 @@ using Dalrazo.Configuraciones;
 using Dalrazo.OData.Ejemplo;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.OData;
+using Microsoft.AspNetCore.OData.Formatter;
+using Microsoft.AspNetCore.OData.Formatter.Serialization;
+using Microsoft.AspNetCore.OData.Formatter.Value;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using Microsoft.OData.Edm;
 using Xunit;
 
 namespace Dalrazo.OData.Tests
@@ -52,6 +58,15 @@ namespace Dalrazo.OData.Tests
             Assert.Equal("USB", (string)productos[0]["nota"]);
             Assert.False(productos[1].AsObject().ContainsKey("nota"));
             Assert.Equal("#Dalrazo.OData.Ejemplo.ProductoDigital", (string)productos[2]["@odata.type"]);
+            // Un objeto sin tipo CLR usa la salida por defecto.
+            IServiceProvider ruta = _fabrica.Services.GetRequiredService<IOptions<ODataOptions>>().Value.RouteComponents["odata"].ServiceProvider;
+            IEdmModel modelo = ruta.GetRequiredService<IEdmModel>();
+            IEdmEntityType tipo = (IEdmEntityType)modelo.FindType("Dalrazo.OData.Ejemplo.Producto");
+            EdmEntityObject sinTipo = new EdmEntityObject(tipo);
+            sinTipo.TrySetPropertyValue("nombre", "Libre");
+            ODataResourceSerializer serializador = (ODataResourceSerializer)ruta.GetRequiredService<IODataSerializerProvider>().GetEdmTypeSerializer(new EdmEntityTypeReference(tipo, false));
+            ResourceContext contexto = new ResourceContext(new ODataSerializerContext { Model = modelo }, new EdmEntityTypeReference(tipo, false), sinTipo);
+            Assert.Equal("Libre", serializador.CreateStructuralProperty((IEdmStructuralProperty)tipo.FindProperty("nombre"), contexto).Value);
         }
 
         [Fact]

@@ -64,7 +64,7 @@ namespace Dalrazo.OData.Serializaciones
             // Matched without regard to case, so camel-case payloads find a PascalCase
             // discriminator name.
             ODataProperty discriminatorProperty = resourceWrapper.Resource.Properties.FirstOrDefault(p => string.Equals(p.Name, discriminatorPropertyName, StringComparison.OrdinalIgnoreCase)) as ODataProperty;
-            if (discriminatorProperty == null)
+            if (discriminatorProperty?.Value == null)
             {
                 return base.ReadResource(resourceWrapper, structuredType, readContext);
             }

@@ -27,9 +27,9 @@ namespace Dalrazo.OData.Serializaciones
 
         public override ODataProperty CreateStructuralProperty(IEdmStructuralProperty structuralProperty, ResourceContext resourceContext)
         {
-            // Reads the wrapped CLR object through the non-public Instance member; when it is
-            // null, as with typeless objects, the default output is used.
-            object? objeto = resourceContext.EdmObject.GetType().GetProperty("Instance", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(resourceContext.EdmObject);
+            // Reads the wrapped CLR object through the non-public Instance member; when the member
+            // is missing or null, as with typeless objects, the default output is used.
+            object? objeto = resourceContext.EdmObject.GetType().GetProperty("Instance", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(resourceContext.EdmObject);
             if(objeto == null)
             {
                 return base.CreateStructuralProperty(structuralProperty, resourceContext);
