@@ -62,10 +62,11 @@ namespace Dalrazo.OData.Tests
             IServiceProvider ruta = _fabrica.Services.GetRequiredService<IOptions<ODataOptions>>().Value.RouteComponents["odata"].ServiceProvider;
             IEdmModel modelo = ruta.GetRequiredService<IEdmModel>();
             IEdmEntityType tipo = (IEdmEntityType)modelo.FindType("Dalrazo.OData.Ejemplo.Producto");
+            EdmEntityTypeReference referencia = new EdmEntityTypeReference(tipo, false);
             EdmEntityObject sinTipo = new EdmEntityObject(tipo);
             sinTipo.TrySetPropertyValue("nombre", "Libre");
-            ODataResourceSerializer serializador = (ODataResourceSerializer)ruta.GetRequiredService<IODataSerializerProvider>().GetEdmTypeSerializer(new EdmEntityTypeReference(tipo, false));
-            ResourceContext contexto = new ResourceContext(new ODataSerializerContext { Model = modelo }, new EdmEntityTypeReference(tipo, false), sinTipo);
+            ODataResourceSerializer serializador = (ODataResourceSerializer)ruta.GetRequiredService<IODataSerializerProvider>().GetEdmTypeSerializer(referencia);
+            ResourceContext contexto = new ResourceContext(new ODataSerializerContext { Model = modelo }, referencia, sinTipo);
             Assert.Equal("Libre", serializador.CreateStructuralProperty((IEdmStructuralProperty)tipo.FindProperty("nombre"), contexto).Value);
         }
 
