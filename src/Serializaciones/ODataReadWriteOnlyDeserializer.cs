@@ -195,8 +195,8 @@ namespace Dalrazo.OData.Serializaciones
         private bool IsReadOnly(SwaggerSchemaAttribute attribute)
         {
             // A null flag counts as not read-only.
-            object? rd = readOnlyFlagProperty.GetValue(attribute);
-            return rd == null ? false : (bool)rd;
+            object? readOnlyFlag = readOnlyFlagProperty.GetValue(attribute);
+            return readOnlyFlag == null ? false : (bool)readOnlyFlag;
         }
 
     }

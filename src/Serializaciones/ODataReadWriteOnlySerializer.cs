@@ -99,14 +99,14 @@ namespace Dalrazo.OData.Serializaciones
             // The default for a value type is a new instance, so an int 0 or a bool false is
             // omitted; for a reference type only null is omitted. The CLR value is compared, since
             // OData's value of an enum or a DateTime has another type.
-            object? dv = propertyInfo.PropertyType.IsValueType ? Activator.CreateInstance(propertyInfo.PropertyType) : null;
-            return Equals(valor, dv);
+            object? defaultValue = propertyInfo.PropertyType.IsValueType ? Activator.CreateInstance(propertyInfo.PropertyType) : null;
+            return Equals(valor, defaultValue);
         }
 
         private bool IsWriteOnly(SwaggerSchemaAttribute attribute)
         {
-            object? wd = writeOnlyFlagProperty.GetValue(attribute);
-            return wd == null ? false : (bool)wd;
+            object? writeOnlyFlag = writeOnlyFlagProperty.GetValue(attribute);
+            return writeOnlyFlag == null ? false : (bool)writeOnlyFlag;
         }
 
     }
