@@ -28,7 +28,7 @@ namespace Dalrazo.OData.Serializaciones
                                                                            .GetType("Microsoft.OData.ModelBuilder.EdmLibHelpers")
                                                                            .GetMethod("GetClrType", BindingFlags.Static | BindingFlags.Public, new Type[] { typeof(IEdmModel), typeof(IEdmTypeReference) });
 
-        public ODataReadWriteOnlyDeserializer(ODataDeserializerProvider serializerProvider, JsonSerializerOptions jsonSerializerOptions) : base(serializerProvider)
+        public ODataReadWriteOnlyDeserializer(ODataDeserializerProvider deserializerProvider, JsonSerializerOptions jsonSerializerOptions) : base(deserializerProvider)
         {
             _jsonSerializerOptions = jsonSerializerOptions;
         }
@@ -49,13 +49,13 @@ namespace Dalrazo.OData.Serializaciones
                 return base.ReadResource(resourceWrapper, structuredType, readContext);
             }
 
-            JsonPolymorphicAttribute jsonPolimorphic = clrType.GetCustomAttribute<JsonPolymorphicAttribute>();
-            if (jsonPolimorphic == null)
+            JsonPolymorphicAttribute jsonPolymorphic = clrType.GetCustomAttribute<JsonPolymorphicAttribute>();
+            if (jsonPolymorphic == null)
             {
                 return base.ReadResource(resourceWrapper, structuredType, readContext);
             }
 
-            string discriminatorPropertyName = jsonPolimorphic.TypeDiscriminatorPropertyName;
+            string discriminatorPropertyName = jsonPolymorphic.TypeDiscriminatorPropertyName;
             if (discriminatorPropertyName == null)
             {
                 return base.ReadResource(resourceWrapper, structuredType, readContext);
@@ -127,14 +127,14 @@ namespace Dalrazo.OData.Serializaciones
         {
             // The property is matched by name without regard to case; if no CLR property is found,
             // the value is applied as usual.
-            PropertyInfo propertyOut = resource.GetType().GetProperties().FirstOrDefault(p => string.Equals(p.Name, resourceInfoWrapper.NestedResourceInfo.Name, StringComparison.OrdinalIgnoreCase));
-            if (propertyOut != null)
+            PropertyInfo propertyInfo = resource.GetType().GetProperties().FirstOrDefault(p => string.Equals(p.Name, resourceInfoWrapper.NestedResourceInfo.Name, StringComparison.OrdinalIgnoreCase));
+            if (propertyInfo != null)
             {
-                if (IsReadOnlyProperty(propertyOut))
+                if (IsReadOnlyProperty(propertyInfo))
                 {
                     return;
                 }
-                if (IsIgnoredProperty(propertyOut, _jsonSerializerOptions))
+                if (IsIgnoredProperty(propertyInfo, _jsonSerializerOptions))
                 {
                     return;
                 }
@@ -144,14 +144,14 @@ namespace Dalrazo.OData.Serializaciones
 
         public override void ApplyStructuralProperty(object resource, ODataProperty structuralProperty, IEdmStructuredTypeReference structuredType, ODataDeserializerContext readContext)
         {
-            PropertyInfo propertyOut = resource.GetType().GetProperties().FirstOrDefault(p => string.Equals(p.Name, structuralProperty.Name, StringComparison.OrdinalIgnoreCase));
-            if (propertyOut != null)
+            PropertyInfo propertyInfo = resource.GetType().GetProperties().FirstOrDefault(p => string.Equals(p.Name, structuralProperty.Name, StringComparison.OrdinalIgnoreCase));
+            if (propertyInfo != null)
             {
-                if (IsReadOnlyProperty(propertyOut))
+                if (IsReadOnlyProperty(propertyInfo))
                 {
                     return;
                 }
-                if (IsIgnoredProperty(propertyOut, _jsonSerializerOptions))
+                if (IsIgnoredProperty(propertyInfo, _jsonSerializerOptions))
                 {
                     return;
                 }
