@@ -12,8 +12,8 @@ public static class ExtensionesSerializaciones
     {
         // % is escaped first so that a literal %2 in the input becomes %12 and is not mistaken for
         // an escaped pipe; for example "a|b" and "5%" give "a%2b|5%1".
-        var info = p_valores.Select(x => x.Replace("%", "%1").Replace("|", "%2"));
-        return string.Join("|", info);
+        var escapados = p_valores.Select(x => x.Replace("%", "%1").Replace("|", "%2"));
+        return string.Join("|", escapados);
     }
 
     /// <summary>
@@ -23,7 +23,7 @@ public static class ExtensionesSerializaciones
     {
         // The reverse replacements run in opposite order; an empty input yields a single empty
         // value.
-        var p_valores = p_valor.Split("|");
-        return p_valores.Select(x => x.Replace("%2", "|").Replace("%1", "%")).ToArray();
+        var valores = p_valor.Split("|");
+        return valores.Select(x => x.Replace("%2", "|").Replace("%1", "%")).ToArray();
     }    
 }
