@@ -63,7 +63,7 @@ public class ODataQueryParametersOperationFilter : IOperationFilter
         { // Add $filter Parameter
             // Optional query parameter whose schema is a reference, so the long description below
             // is emitted once in components instead of on every operation.
-            var nameFilterParameter = new OpenApiParameter
+            var filterParameter = new OpenApiParameter
             {
                 Name = "$filter",
                 Description = "Filter for elements in the set",
@@ -78,7 +78,7 @@ public class ODataQueryParametersOperationFilter : IOperationFilter
                     }
                 }
             };
-            operation.Parameters.Add(nameFilterParameter);
+            operation.Parameters.Add(filterParameter);
             // Guard needed because Dictionary.Add throws on a duplicate key and the first
             // operation to allow $filter already registered it.
             if (!context.SchemaRepository.Schemas.ContainsKey(NombreFilterSchema))
@@ -106,7 +106,7 @@ public class ODataQueryParametersOperationFilter : IOperationFilter
         // can appear.
         if (filter.Permitidos.HasFlag(AllowedQueryOptions.OrderBy))
         { // Add $orderby Parameter
-            var nameOrderByParameter = new OpenApiParameter
+            var orderByParameter = new OpenApiParameter
             {
                 Name = "$orderby",
                 Description = "Order for elements in the set",
@@ -121,7 +121,7 @@ public class ODataQueryParametersOperationFilter : IOperationFilter
                     }
                 }
             };
-            operation.Parameters.Add(nameOrderByParameter);
+            operation.Parameters.Add(orderByParameter);
             if (!context.SchemaRepository.Schemas.ContainsKey(NombreOrderBySchema))
             {
                 context.SchemaRepository.Schemas.Add(
@@ -138,7 +138,7 @@ public class ODataQueryParametersOperationFilter : IOperationFilter
         // $top and $skip are declared as int32 integers.
         if (filter.Permitidos.HasFlag(AllowedQueryOptions.Top))
         { // Add $top Parameter
-            var nameTopParameter = new OpenApiParameter
+            var topParameter = new OpenApiParameter
             {
                 Name = "$top",
                 Description = "Maximum number of elements to get from the set",
@@ -153,7 +153,7 @@ public class ODataQueryParametersOperationFilter : IOperationFilter
                     }
                 }
             };
-            operation.Parameters.Add(nameTopParameter);
+            operation.Parameters.Add(topParameter);
             if (!context.SchemaRepository.Schemas.ContainsKey(NombreTopSchema))
             {
                 // Registered once and reused by later operations.
@@ -170,7 +170,7 @@ public class ODataQueryParametersOperationFilter : IOperationFilter
         }
         if (filter.Permitidos.HasFlag(AllowedQueryOptions.Skip))
         { // Add $skip Parameter
-            var nameSkipParameter = new OpenApiParameter
+            var skipParameter = new OpenApiParameter
             {
                 Name = "$skip",
                 Description = "Elements to skip from the set",
@@ -185,7 +185,7 @@ public class ODataQueryParametersOperationFilter : IOperationFilter
                     }
                 }
             };
-            operation.Parameters.Add(nameSkipParameter);
+            operation.Parameters.Add(skipParameter);
             if (!context.SchemaRepository.Schemas.ContainsKey(NombreSkipSchema))
             {
                 context.SchemaRepository.Schemas.Add(
@@ -202,7 +202,7 @@ public class ODataQueryParametersOperationFilter : IOperationFilter
         // $count is offered only as the two Boolean values false and true.
         if (filter.Permitidos.HasFlag(AllowedQueryOptions.Count))
         { // Add $count Parameter
-            var nameCountParameter = new OpenApiParameter
+            var countParameter = new OpenApiParameter
             {
                 Name = "$count",
                 Description = "Indicates whether to count all elements in the set",
@@ -217,7 +217,7 @@ public class ODataQueryParametersOperationFilter : IOperationFilter
                     }
                 }
             };
-            operation.Parameters.Add(nameCountParameter);
+            operation.Parameters.Add(countParameter);
             if (!context.SchemaRepository.Schemas.ContainsKey(NombreCountSchema))
             {
                 // OpenAPI's Boolean type, with the allowed values carried by Enum.
@@ -238,7 +238,7 @@ public class ODataQueryParametersOperationFilter : IOperationFilter
         // $select and $expand take comma-separated attribute lists as free strings.
         if (filter.Permitidos.HasFlag(AllowedQueryOptions.Select))
         { // Add $select Parameter
-            var nameSelectParameter = new OpenApiParameter
+            var selectParameter = new OpenApiParameter
             {
                 Name = "$select",
                 Description = "Attributes to select from elements in the set",
@@ -253,7 +253,7 @@ public class ODataQueryParametersOperationFilter : IOperationFilter
                     }
                 }
             };
-            operation.Parameters.Add(nameSelectParameter);
+            operation.Parameters.Add(selectParameter);
             if (!context.SchemaRepository.Schemas.ContainsKey(NombreSelectSchema))
             {
                 context.SchemaRepository.Schemas.Add(
@@ -269,7 +269,7 @@ public class ODataQueryParametersOperationFilter : IOperationFilter
         // Expand also accepts / between navigations for more than one level.
         if (filter.Permitidos.HasFlag(AllowedQueryOptions.Expand))
         { // Add $expand Parameter
-            var nameExpandParameter = new OpenApiParameter
+            var expandParameter = new OpenApiParameter
             {
                 Name = "$expand",
                 Description = "Attributes to expand from elements in the set",
@@ -284,7 +284,7 @@ public class ODataQueryParametersOperationFilter : IOperationFilter
                     }
                 }
             };
-            operation.Parameters.Add(nameExpandParameter);
+            operation.Parameters.Add(expandParameter);
             if (!context.SchemaRepository.Schemas.ContainsKey(NombreExpandSchema))
             {
                 context.SchemaRepository.Schemas.Add(
